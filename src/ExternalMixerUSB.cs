@@ -12,6 +12,7 @@ using System.Xml.Linq;
 using Agilent.Physics.BasicMath;
 using Agilent.Physics.Logging;
 using Agilent.SAPhysics.ExternalMixing;
+using PhysicsServices = Agilent.PhysicsServices;
 
 namespace HADS
 {
@@ -891,8 +892,8 @@ namespace HADS
 
         /// <summary>
         /// Harmonics are matched as negative numbers, so +3 and -3 both find the band of -3. If
-        /// there is no match, the loop stops with index equal to m_NumHarmonics; the check below
-        /// only resets values greater than that.
+        /// there is no match, the loop stops with index equal to m_NumHarmonics, and the check below
+        /// resets it to the first band.
         /// </summary>
         public int MixerBandIndex(int harmArg)
         {
@@ -911,7 +912,7 @@ namespace HADS
                 }
             }
 
-            if (index > m_NumHarmonics)
+            if (index >= m_NumHarmonics)
             {
                 index = 0;
             }
@@ -1074,6 +1075,7 @@ namespace HADS
             m_CombinedXmlFileProvided = false;
             m_CorrectionHashCodeSet = false;
             m_Model = String.Empty;
+            m_CalDateTimeFileFormat = null;
         }
 
         private static double GetRawIFCorrectionFromVector(List<Tuple<double, double>> vector, Double if_MHz, bool interpIfNeeded = false)
@@ -1632,7 +1634,7 @@ namespace HADS
                     else if ((searchForFreq > minFreq) && (searchForFreq < maxFreq))
                     {
                         // search through the list of frequencies
-                        for (int i = 1; i < (m_NumIFPoints - 1); i++)
+                        for (int i = 1; i < m_NumIFPoints; i++)
                         {
                             if (m_IFFrequencies[i] == searchForFreq)
                             {
@@ -2343,12 +2345,11 @@ namespace HADS
                     {
                         if (m_Harmonics[i] != m_Harmonics[i + 1])
                         {
-                            m_HarmonicStartIndexes[index] = i + 1;
-                            index++;
+                            m_HarmonicStartIndexes[++index] = i + 1;
                         }
                     }
 
-                    m_NumHarmonics = index;
+                    m_NumHarmonics = ++index;
 
                     for (int i = 0; i < index - 1; i++)
                     {
