@@ -333,7 +333,9 @@ namespace HADS.Tests
         {
             using (TestMixer mixer = new TestMixer("J14"))
             {
-                mixer.Connect();
+                // The driver has no Aux IF file to give: the error LED is lit, and the mixer connects.
+                mixer.Remove("AuxIFCorrections.xml").Connect();
+                Assert.Equal("1", mixer.Read("led_error"));
                 Assert.Equal(0, Usb.openMixer());
                 int count = 0;
                 double value = 0;
