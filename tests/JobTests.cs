@@ -314,8 +314,11 @@ namespace HADS.Tests
                     Assert.Equal(0u, loPowered);
 
                     LOPowerMonitor monitor = new LOPowerMonitor(7);
+                    bool waiting = false;
                     monitor.DeviceDisconnect += handle => lostHandle = handle;
+                    monitor.ConditionChanged += (handle, c) => waiting = true;
                     monitor.Start();
+                    TestMixer.WaitFor(() => waiting);
                     mixer.Unplug();
                     TestMixer.WaitFor(() => lostHandle == 7);
                     TestMixer.WaitFor(() => ExternalMixerUSB.ExtMixState == State.NotConnected);

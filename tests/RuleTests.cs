@@ -48,7 +48,7 @@ namespace HADS.Tests
                 mixer.Connect();
                 Assert.Null(Usb.CalibrationDateTime);
                 Assert.Equal("not a date", Usb.CalibrationTimeStamp);
-                Assert.Empty(Directory.GetFiles(".").Where(f => Path.GetFileName(f).StartsWith(mixer.CachePrefix)));
+                Assert.DoesNotContain(Directory.GetFiles("."), f => Path.GetFileName(f).StartsWith(mixer.CachePrefix));
                 Assert.Equal(4, Usb.CorrectionList.Count);
             }
         }

@@ -23,6 +23,15 @@ namespace HADS.Tests
         private static readonly string Root = Path.GetFullPath(Environment.GetEnvironmentVariable("USB_DEVICES"));
         private readonly string m_Staging;
 
+        static TestMixer()
+        {
+            // A run begins with no device folders, whatever an earlier run left.
+            foreach (string folder in new[] { Root, Root + "-unplugged" }.Where(Directory.Exists))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
         public TestMixer(string serial, string model = "M1971E-001", string firmware = "A.2.05")
         {
             Serial = serial;
@@ -82,16 +91,22 @@ namespace HADS.Tests
 
         public void Dispose()
         {
-            if (Plugged)
+            try
             {
-                Unplug();
-                WaitFor(() => ExternalMixerUSB.ExtMixState == ExternalMixerUSB.ExternalMixerState.NotConnected);
+                if (Plugged)
+                {
+                    Unplug();
+                    WaitFor(() => ExternalMixerUSB.ExtMixState == ExternalMixerUSB.ExternalMixerState.NotConnected);
+                }
             }
-            ExternalMixerUSB.Instance.stopUsbMonitor();
-            Directory.Delete(m_Staging, true);
-            foreach (string cache in Directory.GetFiles(".").Where(f => Path.GetFileName(f).StartsWith(CachePrefix)))
+            finally
             {
-                File.Delete(cache);
+                ExternalMixerUSB.Instance.stopUsbMonitor();
+                Directory.Delete(m_Staging, true);
+                foreach (string cache in Directory.GetFiles(".").Where(f => Path.GetFileName(f).StartsWith(CachePrefix)))
+                {
+                    File.Delete(cache);
+                }
             }
         }
 

@@ -43,13 +43,13 @@
 
 typedef struct
 {
-    int open;
+    volatile int open;
     char dir[PATH_MAX];
     int attenuator;
     int ifPath;
-    int pllEnabled;
+    volatile int pllEnabled;
     int pllFrequencyMHz;
-    double alarmThreshold;
+    volatile double alarmThreshold;
     volatile int alarms;
 } Mixer;
 
@@ -386,10 +386,13 @@ int triggerAlarmThreshold(uint32_t devInst)
     return triggerAlarm(devInst);
 }
 
-/* Returns once the condition differs from *state, or an alarm is triggered, with the condition. */
+/* Returns once the condition differs from *state, or an alarm is triggered, with the condition; a lost mixer
+   gives PHOENIX_ERROR_DEVICE_DISCONNECT. */
 int waitForStateChange(int *state, uintptr_t abortHandle, uint32_t devInst)
 {
-    MIXER_OR_RETURN(devInst);
+    if (devInst == 0 || devInst > MAX_HANDLES || !mixers[devInst].open)
+        return PHOENIX_ERROR_INVALID_HANDLE;
+    Mixer *mixer = &mixers[devInst];
     int alarms = mixer->alarms;
     for (;;)
     {
