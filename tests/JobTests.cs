@@ -65,7 +65,7 @@ namespace HADS.Tests
                     TestMixer.WaitFor(() => ExternalMixerUSB.ExtMixState == State.Connected);
                     Assert.Equal("J2", Usb.Serial);
                     mixer.Unplug();
-                    TestMixer.WaitFor(() => ExternalMixerUSB.ExtMixState == State.NotConnected);
+                    TestMixer.WaitFor(() => states.Count == 2);
                 }
                 finally
                 {
