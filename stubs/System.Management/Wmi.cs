@@ -136,10 +136,8 @@ namespace System.Management
     {
         public ManagementScope(string path)
         {
-            Path = path;
         }
 
-        public string Path { get; }
         public ConnectionOptions Options { get; } = new ConnectionOptions();
     }
 
