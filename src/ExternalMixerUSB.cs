@@ -1076,6 +1076,9 @@ namespace HADS
             m_CorrectionHashCodeSet = false;
             m_Model = String.Empty;
             m_CalDateTimeFileFormat = null;
+            m_XmlFileFormat = 0;
+            m_IFPath = ExternalMixerIFPath.Normal;
+            m_PLLEnabled = false;
         }
 
         private static double GetRawIFCorrectionFromVector(List<Tuple<double, double>> vector, Double if_MHz, bool interpIfNeeded = false)

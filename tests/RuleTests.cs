@@ -78,6 +78,33 @@ namespace HADS.Tests
         }
 
         [Fact]
+        public void SwappedMixerStartsFromTheDefaultsNotThePreviousMixer()
+        {
+            using (TestMixer dual = new TestMixer("RW1"))
+            {
+                dual.Connect();
+                Usb.IFPath = ExternalMixerIFPath.Dual;
+                Usb.PLLEnabled = true;
+                Assert.True(Usb.PLLEnabled);
+            }
+            using (TestMixer single = new TestMixer("RW2", "M1970W-001"))
+            {
+                single.Connect().readyForUse();
+                Assert.Equal(ExternalMixerIFPath.Normal, Usb.IFPath);
+                Assert.False(Usb.PLLEnabled);
+                Assert.Equal(-2, Usb.RfCorrectionAtFreq(60e9, 6));
+                Assert.Equal(0.1, Usb.MixerTempCorrection, 9);
+            }
+            using (TestMixer older = new TestMixer("RW3", "M1970E-001").OlderFormat())
+            {
+                older.Set("ExtMixInfoData.xml", TestMixer.Values("ExtMixTaoInfo", 4, "M1970E-001", "RW3", "15032024 2:30:00 PM", "A.2.05", "B", 0, 0.02, 25, 30, 4095, -0.03, 850));
+                older.Connect().readyForUse();
+                Assert.False(Usb.CombinedXmlFormatProvided);
+                Assert.Equal(1.5, Usb.RfCorrectionAtFreq(10.5e9, 2), 9);
+            }
+        }
+
+        [Fact]
         public void FirmwareA1SkipsTheAuxIfFile()
         {
             using (TestMixer mixer = new TestMixer("RA1", "M1971E-003", "A.1.02.3456789"))
