@@ -353,8 +353,8 @@ namespace HADS
                 result = getDescriptorModel(byteHandle.AddrOfPinnedObject(), DEV_INST);
 
                 // Find the last character that is not padding (0x00 or 0xFF)
-                byte lastShortIndex = (byte)(bytes[0] - 2);
-                while (bytes[lastShortIndex] == 0x00 || bytes[lastShortIndex] == 0xFF) lastShortIndex -= 2;
+                int lastShortIndex = bytes[0] - 2;
+                while (lastShortIndex > 0 && (bytes[lastShortIndex] == 0x00 || bytes[lastShortIndex] == 0xFF)) lastShortIndex -= 2;
 
                 if (lastShortIndex <= 0)
                 {
@@ -587,91 +587,101 @@ namespace HADS
                 for (int idx = 0; idx < 10; idx++)
                 {
                     pRetVal = openMixer_ByPath();
-                    if (pRetVal == PHOENIX_ERROR_OK)
+                    try
                     {
-                        ledErrorOff();
-                        ledBusyOn();
-                        readMixerTemperature();
-
-                        // read the mixer information
-                        getAndParseExtMixInfoRev2();
-
-                        // Format 2.0 and later provides combined XML files, older formats need the individual vectors
-                        if (m_XmlFileFormat >= 2.0)
+                        if (pRetVal == PHOENIX_ERROR_OK)
                         {
-                            GetAndParseDualConversionFile();
-                            String version = "";
-                            getFWAlphaVersion(ref version);
+                            ledErrorOff();
+                            ledBusyOn();
+                            readMixerTemperature();
 
-                            // A.1 firmware doesn't support the Aux If file, check for that
-                            if (version != null && version.IndexOf("A.1") != 0)
+                            // read the mixer information
+                            getAndParseExtMixInfoRev2();
+
+                            // Format 2.0 and later provides combined XML files, older formats need the individual vectors
+                            if (m_XmlFileFormat >= 2.0)
                             {
-                                GetAndParseAuxIfCorrections();
+                                GetAndParseDualConversionFile();
+                                String version = "";
+                                getFWAlphaVersion(ref version);
+
+                                // A.1 firmware doesn't support the Aux If file, check for that
+                                if (version != null && version.IndexOf("A.1") != 0)
+                                {
+                                    GetAndParseAuxIfCorrections();
+                                }
                             }
+                            else
+                            {
+                                getAndParseTargetVoltges();
+                                getAndParseRfFrequencies();
+                                getAndParseRfCorrections();
+                                getAndParseIFCorrections();
+                                getAndParseHarmonics();
+                            }
+
+                            if (HasMultipleIFPaths)
+                            {
+                                ReadIFPath();
+                            }
+
+                            if (HasPLL)
+                            {
+                                ReadPLLEnabled();
+                                ReadPLLFrequencyMHz();
+                            }
+
+                            // turn this on so we can detect when the state changes to Connected
+                            triggerAlarm();
+
+                            // Start the LO power monitor
+                            m_LOMonitor = new LOPowerMonitor(DEV_INST);
+                            m_LOMonitor.LOPowerChange += new LOPowerMonitor.LOPowerHandler(fireLOLostEvent);
+                            m_LOMonitor.ConditionChanged += new LOPowerMonitor.ConditionChangedHandler(fireConditionChangedEvent);
+                            // The LO-connected threshold comes from the info file, so it is set only
+                            // after getAndParseExtMixInfoRev2 has run.
+                            this.setAlarmThreshold(m_LOConnectedThreshold);
+                            m_LOMonitor.Start();
+
+                            ledBusyOff();
+                            ExtMixState = ExternalMixerState.Connected;
+                            stateChanged = true;
+
+                            break;
                         }
-                        else
+
+                        else if (pRetVal == PHOENIX_WARNING_UNSUPPORTED_FIRMWARE)
                         {
+                            // This is experimental...
+                            ledErrorOff();
+                            ledBusyOn();
+                            readMixerTemperature();
+
+                            // to parse target volts
                             getAndParseTargetVoltges();
                             getAndParseRfFrequencies();
                             getAndParseRfCorrections();
-                            getAndParseIFCorrections();
                             getAndParseHarmonics();
+                            getAndParseExtMixInfoRev1();
+
+                            ledBusyOff();
+                            ExtMixState = ExternalMixerState.Connected;
+                            stateChanged = true;
+
+                            break;
                         }
 
-                        if (HasMultipleIFPaths)
+                        else
                         {
-                            ReadIFPath();
+                            ExtMixState = ExternalMixerState.NotConnected;
                         }
-
-                        if (HasPLL)
-                        {
-                            ReadPLLEnabled();
-                            ReadPLLFrequencyMHz();
-                        }
-
-                        // turn this on so we can detect when the state changes to Connected
-                        triggerAlarm();
-
-                        // Start the LO power monitor
-                        m_LOMonitor = new LOPowerMonitor(DEV_INST);
-                        m_LOMonitor.LOPowerChange += new LOPowerMonitor.LOPowerHandler(fireLOLostEvent);
-                        m_LOMonitor.ConditionChanged += new LOPowerMonitor.ConditionChangedHandler(fireConditionChangedEvent);
-                        // The LO-connected threshold comes from the info file, so it is set only
-                        // after getAndParseExtMixInfoRev2 has run.
-                        this.setAlarmThreshold(m_LOConnectedThreshold);
-                        m_LOMonitor.Start();
-
-                        ledBusyOff();
-                        ExtMixState = ExternalMixerState.Connected;
-                        stateChanged = true;
-
-                        break;
                     }
-
-                    else if (pRetVal == PHOENIX_WARNING_UNSUPPORTED_FIRMWARE)
+                    catch
                     {
-                        // This is experimental...
-                        ledErrorOff();
-                        ledBusyOn();
-                        readMixerTemperature();
-
-                        // to parse target volts
-                        getAndParseTargetVoltges();
-                        getAndParseRfFrequencies();
-                        getAndParseRfCorrections();
-                        getAndParseHarmonics();
-                        getAndParseExtMixInfoRev1();
-
-                        ledBusyOff();
-                        ExtMixState = ExternalMixerState.Connected;
-                        stateChanged = true;
-
-                        break;
-                    }
-
-                    else
-                    {
-                        ExtMixState = ExternalMixerState.NotConnected;
+                        // A mixer whose files can't be parsed is closed again, so the next attempt
+                        // opens it afresh.
+                        closeMixer();
+                        throw;
                     }
 
                     System.Threading.Thread.Sleep(50);
@@ -1423,6 +1433,8 @@ namespace HADS
                     {
                         Phoenix3CorrectionVector temp = new Phoenix3CorrectionVector(vector.Harmonic, vector.RfFrequency);
                         temp.AuxIfCorrections = vector.RawCorrections;
+                        temp.AuxIfPhaseCorrections = vector.PhaseCorrections;
+                        m_AuxIfCorrectionList.Add(temp);
                     }
                 }
                 catch { }
@@ -1552,7 +1564,7 @@ namespace HADS
                             indx = ~indx - 1; // use the next smallest index
                             if (indx < 0)
                             {
-                                break;
+                                continue;
                             }
                         }
 
@@ -2530,7 +2542,7 @@ namespace HADS
                     retVal = readMixerCalData((uint)ExternalMixerDataSelection.NormDualRFCorrections, NORM_DUAL_CORR_XML);
                 }
 
-                XDocument NormDualCorrDoc = LoadXDocument(NORM_DUAL_CORR_XML);
+                XDocument NormDualCorrDoc = (retVal == 0) ? LoadXDocument(NORM_DUAL_CORR_XML) : new XDocument();
 
                 if (retVal == 0 && NormDualCorrDoc.Element("ExtMixTaoRfNorDualCorrection") != null && NormDualCorrDoc.Element("ExtMixTaoRfNorDualCorrection").Element("FrequencyTable") != null)
                 {
@@ -2609,6 +2621,11 @@ namespace HADS
                     // Each row's lists are sorted by IF and the whole list by vector order,
                     // because the later binary searches depend on both.
                     m_CorrectionList.Sort();
+                }
+                else
+                {
+                    errorDetected();
+                    m_CorrectionList = new List<Phoenix3CorrectionVector>();
                 }
 
                 //get RF array from corrections based off combined file

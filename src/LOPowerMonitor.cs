@@ -24,7 +24,7 @@ namespace HADS
         private IntPtr AbortHandle;
         private System.Threading.Thread monitorThread;
         private System.Threading.AutoResetEvent cancel = new System.Threading.AutoResetEvent(false);
-        private bool running = true;
+        private volatile bool running = true;
         private bool using_abort = true;
 
         #endregion
@@ -118,12 +118,12 @@ namespace HADS
         }
 
         public void Stop() {
-            // Either path clears running so the loop exits after the wait returns; Join then
-            // blocks until Run finishes, so Stop must not be called from an event handler on the
-            // monitor thread.
+            // Either path clears running before waking the wait, so the loop exits after the wait
+            // returns; Join then blocks until Run finishes, so Stop must not be called from an
+            // event handler on the monitor thread.
             if (using_abort) {
-                cancel.Set();
                 running = false;
+                cancel.Set();
             }
             else {
                 running = false;

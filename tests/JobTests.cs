@@ -41,6 +41,18 @@ namespace HADS.Tests
                     Assert.Equal("0", mixer.Read("led_busy"));
                     TestMixer.WaitFor(() => loPowered == 1);
                 }
+                // A mixer whose correction file the driver can't give, or that has no table, lights the error LED,
+                // is closed again and does not connect with the previous mixer's corrections.
+                using (TestMixer mixer = new TestMixer("J1B"))
+                {
+                    mixer.Remove("NormDualRFCorrections.xml").Plug();
+                    Assert.ThrowsAny<Exception>(() => Usb.initUsbMonitor());
+                    Assert.Equal("1", mixer.Read("led_error"));
+                    Assert.Equal(-15, Usb.readMixerTemperature());
+                    mixer.Set("NormDualRFCorrections.xml", "<ExtMixTaoRfNorDualCorrection/>");
+                    Assert.ThrowsAny<Exception>(() => Usb.initUsbMonitor());
+                    Assert.Equal(State.NotConnected, ExternalMixerUSB.ExtMixState);
+                }
             }
             finally
             {
@@ -233,6 +245,19 @@ namespace HADS.Tests
                 Assert.Equal(new[] { 5.0, 6 }, aux[0].PhaseCorrections);
             }
             Assert.Null(Usb.GetAuxIfOutput());
+
+            // A row listing an IF point twice fails the expansion: the raw rows are served instead.
+            using (TestMixer mixer = new TestMixer("J9B"))
+            {
+                mixer.Set("AuxIFCorrections.xml", "<ExtMixTaoRfAuxCorrection><FrequencyTable>"
+                    + "<row><Freq>60000000000</Freq><Harmonics>-6</Harmonics><PAIF0100>-1</PAIF0100><PAIF1000>-2</PAIF1000><PAIFP0100>5</PAIFP0100></row>"
+                    + "<row><Freq>61000000000</Freq><Harmonics>-6</Harmonics><PAIF0100>-3</PAIF0100><PAIF0100>-3</PAIF0100><PAIFP0100>7</PAIFP0100></row>"
+                    + "</FrequencyTable></ExtMixTaoRfAuxCorrection>").Connect();
+                Keysight.SAPhysics.ExternalMixing.CorrectionInfo[] aux = Usb.GetAuxIfOutput();
+                Assert.Equal(new[] { 60e9, 61e9 }, aux.Select(a => a.RfFrequency));
+                Assert.Equal(new[] { -1.0, -2 }, aux[0].MagnitudeCorrections);
+                Assert.Equal(new[] { 7.0 }, aux[1].PhaseCorrections);
+            }
         }
 
         [Fact]
@@ -388,6 +413,13 @@ namespace HADS.Tests
                 Assert.Equal(-3, Usb.openMixerByPath(@"\\?\usb#vid_2a8d&pid_110b#other#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", ref handle));
                 Assert.Equal(0, Usb.closeMixer());
                 Assert.Equal(-15, Usb.closeMixer());
+                // With no open mixer the descriptor buffer stays empty: the call returns, with no model.
+                int descriptorResult = 0;
+                Thread descriptor = new Thread(() => descriptorResult = Usb.GetDescriptorModel(out text)) { IsBackground = true };
+                descriptor.Start();
+                Assert.True(descriptor.Join(5000));
+                Assert.Equal(-1, descriptorResult);
+                Assert.Equal(String.Empty, text);
                 Assert.Equal(0, Usb.openMixer());
             }
         }
