@@ -1043,6 +1043,14 @@ namespace HADS
                         {
                             returnVal = this.GetIFCorrectionFromVector(m_CorrectionList[0], requestedIF_MHz, requestedIF_MHz, negativeMixing, false); //RF is < smallest normal
                         }
+                        else if (Math.Abs(m_CorrectionList[offsetIndex].Harmonic) != Math.Abs(harmArg))
+                        {
+                            returnVal = this.GetIFCorrectionFromVector(m_CorrectionList[offsetIndex - 1], requestedIF_MHz, requestedIF_MHz, negativeMixing, false); //RF is > largest of its band
+                        }
+                        else if (Math.Abs(m_CorrectionList[offsetIndex - 1].Harmonic) != Math.Abs(harmArg))
+                        {
+                            returnVal = this.GetIFCorrectionFromVector(m_CorrectionList[offsetIndex], requestedIF_MHz, requestedIF_MHz, negativeMixing, false); //RF is < smallest of its band
+                        }
                         else
                         {
                             Phoenix3CorrectionVector previousVector = m_CorrectionList[offsetIndex - 1];
@@ -1702,6 +1710,16 @@ namespace HADS
                         {
                             // fall out of range of the provided vectors, use the last one
                             vector = m_CorrectionList[indx - 1];
+                        }
+                        else if (Math.Abs(m_CorrectionList[indx].Harmonic) != Math.Abs(harmonic))
+                        {
+                            // beyond the last vector of its harmonic's band, use that one
+                            vector = m_CorrectionList[indx - 1];
+                        }
+                        else if (Math.Abs(m_CorrectionList[indx - 1].Harmonic) != Math.Abs(harmonic))
+                        {
+                            // below the first vector of its harmonic's band, use that one
+                            vector = m_CorrectionList[indx];
                         }
                         else
                         {

@@ -208,6 +208,8 @@ namespace HADS.Tests
                 Assert.Equal(-2.5, Usb.RfCorrectionAtFreq(65e9, -6), 9);
                 Assert.Equal(-2, Usb.RfCorrectionAtFreq(50e9, 6));
                 Assert.Equal(-5, Usb.RfCorrectionAtFreq(95e9, 8));
+                // Between two bands each harmonic takes the end row of its own band.
+                Assert.Equal(new[] { -3.0, -4 }, new[] { 6, 8 }.Select(h => Usb.RfCorrectionAtFreq(75e9, h)));
                 Assert.Equal(-6, Usb.RfCorrectionAtFreq(60e9, 6, 750e6), 9);
                 Assert.Equal(-12.5, Usb.RfCorrectionAtFreq(65e9, 6, 322.5e6, false), 9);
                 Usb.IFPath = ExternalMixerIFPath.Dual;
@@ -225,6 +227,7 @@ namespace HADS.Tests
                 Assert.Equal(-2, Usb.IFCorrectionAtIFFreq(600e6, 322.5e6, 61e9, 6, true), 9);
                 Assert.Equal(-1, Usb.IFCorrectionAtIFFreq(461e6, 322.5e6, 61e9, 6, true), 9);
                 Assert.Equal(-1, Usb.IFCorrectionAtIFFreq(600e6, 322.5e6, 66e9, 6, true), 9);
+                Assert.Equal(-1, Usb.IFCorrectionAtIFFreq(600e6, 322.5e6, 79e9, 6, true), 9);
             }
         }
 
