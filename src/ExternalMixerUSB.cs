@@ -2835,7 +2835,7 @@ namespace HADS
         private const Int32 PHOENIX_ERROR_RECEIVE_LENGTH_INCORRECT = -5;
         private const Int32 PHOENIX_ERROR_INVALID_ARGUMENT = -13;
         private const Int32 PHOENIX_ERROR_INVALID_HANDLE = -15;
-        private const Int32 PHOENIX_ERROR_DEVICE_DISCONNECT = -16;
+        internal const Int32 PHOENIX_ERROR_DEVICE_DISCONNECT = -16;
         private const Int32 PHOENIX_ERROR_DEVICE_BUSY = -17;
         private const Int32 PHOENIX_ERROR_ABORTED = -18;
         private const Int32 PHOENIX_ERROR_OUT_OF_MEMORY = -19;

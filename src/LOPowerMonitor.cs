@@ -104,15 +104,15 @@ namespace HADS
                 if (result != 0)
                     break;
                 // only report the low LO masked version
-                uint loPower = (uint)state & 1u;
+                uint loPower = (uint)(state & ExternalMixerUSB.MixerCondition.LOPowered);
 
                 OnLOPowerChange(handle, loPower);
-                OnConditionChange(handle, ((ExternalMixerUSB.MixerCondition)state));
+                OnConditionChange(handle, state);
             }
             
-            // A result of -16 is handled as a lost device and raises DeviceDisconnect; any other
+            // A disconnect result is handled as a lost device and raises DeviceDisconnect; any other
             // nonzero result ends the thread without raising an event.
-            if (-16 == result) //E_HANDLE
+            if (ExternalMixerUSB.PHOENIX_ERROR_DEVICE_DISCONNECT == result)
                 if (DeviceDisconnect != null)
                     DeviceDisconnect(this.handle);
         }
