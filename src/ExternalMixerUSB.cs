@@ -468,9 +468,7 @@ namespace HADS
                 {
                     foreach (PropertyData pd2 in mbo.Properties)
                     {
-                        String str1 = "CIM_DeviceConnection";
-                        String str2 = pd2.Origin.ToString();
-                        if (String.Compare(str1, str2, StringComparison.OrdinalIgnoreCase) == 0)
+                        if (String.Compare("CIM_DeviceConnection", pd2.Origin, StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             // USB device connected or disconnected
                             checkConnection();
@@ -1147,7 +1145,7 @@ namespace HADS
             if (ifCorrs.Count == 0) return 0.0;
 
             double retVal;
-            int indxIfFound = ifCorrs.BinarySearch(new Tuple<Double, Double>(if_MHz, 0.0), new Phoenix3CorrectionVector.FrequencyTupleComparer());
+            int indxIfFound = ifCorrs.BinarySearch(new Tuple<Double, Double>(if_MHz, 0.0), Phoenix3CorrectionVector.TupleComparer);
             if (indxIfFound < 0)
             {
                 // get next larger index
@@ -2170,7 +2168,7 @@ namespace HADS
 
                     foreach (XmlNode node in deviceNodes)
                     {
-                        m_TargetVoltages[index++] = Double.Parse(node.InnerText.ToString());
+                        m_TargetVoltages[index++] = Double.Parse(node.InnerText);
                     }
                 }
                 else
@@ -2210,7 +2208,7 @@ namespace HADS
 
                     foreach (XmlNode node in deviceNodes)
                     {
-                        m_RfFrequencies[index++] = Double.Parse(node.InnerText.ToString());
+                        m_RfFrequencies[index++] = Double.Parse(node.InnerText);
                     }
                 }
                 else
@@ -2250,7 +2248,7 @@ namespace HADS
 
                     foreach (XmlNode node in deviceNodes)
                     {
-                        m_RfCorrections[index++] = Double.Parse(node.InnerText.ToString());
+                        m_RfCorrections[index++] = Double.Parse(node.InnerText);
                     }
                 }
                 else
@@ -2295,7 +2293,7 @@ namespace HADS
 
                     foreach (XmlNode node in deviceNodes)
                     {
-                        m_IFCorrsAndFreqs[index++] = Double.Parse(node.InnerText.ToString());
+                        m_IFCorrsAndFreqs[index++] = Double.Parse(node.InnerText);
                     }
 
                     // get the number of IF points - first two elements are Offset and Ref IF Corrections
@@ -2362,7 +2360,7 @@ namespace HADS
 
                     foreach (XmlNode node in deviceNodes)
                     {
-                        m_Harmonics[index++] = Double.Parse(node.InnerText.ToString());
+                        m_Harmonics[index++] = Double.Parse(node.InnerText);
                     }
 
 
@@ -2424,15 +2422,15 @@ namespace HADS
                     // get the node list
                     XmlNodeList deviceNodes = doc.SelectNodes("//Index[. = '0']/parent::node()/Value");
 
-                    m_RealignmentTemperatureInterval = Double.Parse(deviceNodes.Item(8).InnerText.ToString());
-                    m_Model = deviceNodes.Item(1).InnerText.ToString();
-                    m_Serial = deviceNodes.Item(2).InnerText.ToString();
-                    m_CalibrationDateTime = deviceNodes.Item(3).InnerText.ToString();
-                    m_FWRev = deviceNodes.Item(4).InnerText.ToString();
-                    m_HWRev = deviceNodes.Item(13).InnerText.ToString();
-                    m_MixerTc = Double.Parse(deviceNodes.Item(6).InnerText.ToString());
-                    m_CalibrationTemperature = Int32.Parse(deviceNodes.Item(9).InnerText.ToString());
-                    m_CalibrationTimeExpiration = Int32.Parse(deviceNodes.Item(7).InnerText.ToString());
+                    m_RealignmentTemperatureInterval = Double.Parse(deviceNodes.Item(8).InnerText);
+                    m_Model = deviceNodes.Item(1).InnerText;
+                    m_Serial = deviceNodes.Item(2).InnerText;
+                    m_CalibrationDateTime = deviceNodes.Item(3).InnerText;
+                    m_FWRev = deviceNodes.Item(4).InnerText;
+                    m_HWRev = deviceNodes.Item(13).InnerText;
+                    m_MixerTc = Double.Parse(deviceNodes.Item(6).InnerText);
+                    m_CalibrationTemperature = Int32.Parse(deviceNodes.Item(9).InnerText);
+                    m_CalibrationTimeExpiration = Int32.Parse(deviceNodes.Item(7).InnerText);
                     m_AttenuatorRange = 4095;
                     m_LOConnectedThreshold = -0.03;
                     m_AttenuatorInitialSetting = 850;
@@ -2508,18 +2506,18 @@ namespace HADS
                         }
                         XmlNodeList deviceNodes = doc.SelectNodes("//Index[. = '0']/parent::node()/Value");
 
-                        m_RealignmentTemperatureInterval = Double.Parse(deviceNodes.Item(0).InnerText.ToString());
-                        m_Model = deviceNodes.Item(1).InnerText.ToString();
-                        m_Serial = deviceNodes.Item(2).InnerText.ToString();
-                        m_CalibrationDateTime = deviceNodes.Item(3).InnerText.ToString();
-                        m_FWRev = deviceNodes.Item(4).InnerText.ToString();
-                        m_HWRev = deviceNodes.Item(5).InnerText.ToString();
-                        m_MixerTc = Double.Parse(deviceNodes.Item(7).InnerText.ToString());
-                        m_CalibrationTemperature = Int32.Parse(deviceNodes.Item(8).InnerText.ToString());
-                        m_CalibrationTimeExpiration = Int32.Parse(deviceNodes.Item(9).InnerText.ToString());
-                        m_AttenuatorRange = UInt32.Parse(deviceNodes.Item(10).InnerText.ToString());
-                        m_LOConnectedThreshold = Double.Parse(deviceNodes.Item(11).InnerText.ToString());
-                        m_AttenuatorInitialSetting = UInt32.Parse(deviceNodes.Item(12).InnerText.ToString());
+                        m_RealignmentTemperatureInterval = Double.Parse(deviceNodes.Item(0).InnerText);
+                        m_Model = deviceNodes.Item(1).InnerText;
+                        m_Serial = deviceNodes.Item(2).InnerText;
+                        m_CalibrationDateTime = deviceNodes.Item(3).InnerText;
+                        m_FWRev = deviceNodes.Item(4).InnerText;
+                        m_HWRev = deviceNodes.Item(5).InnerText;
+                        m_MixerTc = Double.Parse(deviceNodes.Item(7).InnerText);
+                        m_CalibrationTemperature = Int32.Parse(deviceNodes.Item(8).InnerText);
+                        m_CalibrationTimeExpiration = Int32.Parse(deviceNodes.Item(9).InnerText);
+                        m_AttenuatorRange = UInt32.Parse(deviceNodes.Item(10).InnerText);
+                        m_LOConnectedThreshold = Double.Parse(deviceNodes.Item(11).InnerText);
+                        m_AttenuatorInitialSetting = UInt32.Parse(deviceNodes.Item(12).InnerText);
                     }
                 }
                 else
@@ -2656,7 +2654,7 @@ namespace HADS
 
                 // This indexes element 0 of the list, so an empty or missing correction table
                 // throws here.
-                int harmVal = (int)m_CorrectionList[0].Harmonic;
+                int harmVal = m_CorrectionList[0].Harmonic;
                 int index = 0;
                 m_NumHarmonics = 0;
                 foreach (Phoenix3CorrectionVector vector in m_CorrectionList)
