@@ -611,7 +611,7 @@ namespace HADS
                             }
                             else
                             {
-                                getAndParseTargetVoltges();
+                                getAndParseTargetVoltages();
                                 getAndParseRfFrequencies();
                                 getAndParseRfCorrections();
                                 getAndParseIFCorrections();
@@ -656,7 +656,7 @@ namespace HADS
                             readMixerTemperature();
 
                             // to parse target volts
-                            getAndParseTargetVoltges();
+                            getAndParseTargetVoltages();
                             getAndParseRfFrequencies();
                             getAndParseRfCorrections();
                             getAndParseHarmonics();
@@ -756,12 +756,12 @@ namespace HADS
                     DateTime result;
                     bool couldParse = false;
 
-                    CultureInfo fwRevCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-MY");
-                    if (DateTime.TryParseExact(m_CalibrationDateTime, "dMMyyyy h:mm:ss tt", fwRevCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out result))
+                    CultureInfo calDateCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-MY");
+                    if (DateTime.TryParseExact(m_CalibrationDateTime, "dMMyyyy h:mm:ss tt", calDateCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out result))
                     {
                         couldParse = true;
                     }
-                    else if (DateTime.TryParse(m_CalibrationDateTime, fwRevCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out result))
+                    else if (DateTime.TryParse(m_CalibrationDateTime, calDateCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out result))
                     {
                         couldParse = true;
                     }
@@ -1469,19 +1469,19 @@ namespace HADS
 
             if (rfFreq <= loFrequency)
             {
-                int temp = rowIndex + 1;
-                if (temp <= maxRowIndex && temp >= minRowIndex)
+                int nextRowIndex = rowIndex + 1;
+                if (nextRowIndex <= maxRowIndex && nextRowIndex >= minRowIndex)
                 {
-                    double rfFreq2 = (nextIf * 1e6 * freqSign) + corrVectors[temp].RfFrequency;
-                    List<Tuple<double, double>> x1 = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
-                    List<Tuple<double, double>> x2 = GetRawIfCorrectionList(corrVectors[temp], freqSign, ifPath, phaseCorrections);
-                    interpValues[nextIf] = MathFunctions.LinearInterpolate(rfFreq, GetRawIFCorrectionFromVector(x1, nextIf, false),
-                                                                           rfFreq2, GetRawIFCorrectionFromVector(x2, nextIf, false), loFrequency);
+                    double rfFreq2 = (nextIf * 1e6 * freqSign) + corrVectors[nextRowIndex].RfFrequency;
+                    List<Tuple<double, double>> rowCorrections = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
+                    List<Tuple<double, double>> nextRowCorrections = GetRawIfCorrectionList(corrVectors[nextRowIndex], freqSign, ifPath, phaseCorrections);
+                    interpValues[nextIf] = MathFunctions.LinearInterpolate(rfFreq, GetRawIFCorrectionFromVector(rowCorrections, nextIf, false),
+                                                                           rfFreq2, GetRawIFCorrectionFromVector(nextRowCorrections, nextIf, false), loFrequency);
                 }
                 else
                 {
-                    List<Tuple<double, double>> x3 = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
-                    interpValues[nextIf] = GetRawIFCorrectionFromVector(x3, nextIf, false);
+                    List<Tuple<double, double>> rowCorrections = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
+                    interpValues[nextIf] = GetRawIFCorrectionFromVector(rowCorrections, nextIf, false);
                 }
                 return true;
             }
@@ -1489,17 +1489,17 @@ namespace HADS
             {
                 if (rowIndex + (freqSign * searchDirection) < minRowIndex)
                 {
-                    List<Tuple<double, double>> x1 = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
-                    interpValues[nextIf] = GetRawIFCorrectionFromVector(x1, nextIf, false);
+                    List<Tuple<double, double>> rowCorrections = GetRawIfCorrectionList(corrVectors[rowIndex], freqSign, ifPath, phaseCorrections);
+                    interpValues[nextIf] = GetRawIFCorrectionFromVector(rowCorrections, nextIf, false);
                     return true;
                 }
                 else
                 {
-                    int temp = rowIndex + 1;
-                    if (temp <= maxRowIndex && temp >= minRowIndex)
+                    int nextRowIndex = rowIndex + 1;
+                    if (nextRowIndex <= maxRowIndex && nextRowIndex >= minRowIndex)
                     {
-                        List<Tuple<double, double>> x2 = GetRawIfCorrectionList(corrVectors[temp], freqSign, ifPath, phaseCorrections);
-                        interpValues[nextIf] = GetRawIFCorrectionFromVector(x2, nextIf, false);
+                        List<Tuple<double, double>> nextRowCorrections = GetRawIfCorrectionList(corrVectors[nextRowIndex], freqSign, ifPath, phaseCorrections);
+                        interpValues[nextIf] = GetRawIFCorrectionFromVector(nextRowCorrections, nextIf, false);
                         return true;
                     }
                     else
@@ -2143,7 +2143,7 @@ namespace HADS
             }
         }
         
-        private void getAndParseTargetVoltges()
+        private void getAndParseTargetVoltages()
         {
             try
             {
